@@ -135,13 +135,15 @@ public class Emails : IDisposable
             SendMethod = SendMethod,
             Subject = Subject
             });
+        //  MAILSERVERSOCKET ("host:port") points at another mail service
+        string[] mailServer = (Environment.GetEnvironmentVariable("MAILSERVERSOCKET") ?? "192.168.187.230:30922").Split(':');
         var tc = new TcpClient();
         tc.ReceiveTimeout = 3000;
         using (var socket = tc)
             {
-            if (!socket.ConnectAsync("192.168.187.230", 30922).Wait(30000) || !socket.Connected)
+            if (!socket.ConnectAsync(mailServer[0], int.Parse(mailServer[1])).Wait(30000) || !socket.Connected)
                 {
-                throw new Exception("Cannot Connect to MailServerSocket on 192.168.187.230:30922!");
+                throw new Exception($"Cannot Connect to MailServerSocket on {mailServer[0]}:{mailServer[1]}!");
                 }
             SendToClient(socket, owStr);
             }
