@@ -49,7 +49,7 @@ namespace evreLor
                     if ((!Regex.IsMatch(directory, @"(_Archive|OLD[0-9]{1,})$", RegexOptions.IgnoreCase)) && File.Exists(Path.Combine(directory, "Summary.json")))
                     {
                         var curPacket = new ClsJobPackets();
-                        curPacket.FolderName = directory.Substring(directory.LastIndexOf("\\") + 1);
+                        curPacket.FolderName = Path.GetFileName(directory);
 
                         string[] ary;
                         List<Dictionary<string, string>> lstJobpacket;
