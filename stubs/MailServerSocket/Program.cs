@@ -22,11 +22,12 @@ while (true)
     using TcpClient client = listener.AcceptTcpClient();
     using var received = new MemoryStream();
     client.GetStream().CopyTo(received);
+    byte[] mail = received.ToArray();
     try
     {
-        using JsonDocument message = JsonDocument.Parse(received.ToArray());
+        using JsonDocument message = JsonDocument.Parse(mail);
         string file = Path.Combine(args[2], $"{DateTime.Now:yyyyMMdd-HHmmss-fff}-{Guid.NewGuid():N}.json");
-        File.WriteAllBytes(file, received.ToArray());
+        File.WriteAllBytes(file, mail);
         // AddressType 0 is the sender (From); every other address receives the message.
         var recipients = message.RootElement.GetProperty("EmailAddresses").EnumerateObject()
             .Where(a => a.Value.GetProperty("AddressType").GetInt32() != 0)
