@@ -69,6 +69,11 @@ public class ImageToolsTests
         Assert.Equal((300, 600), (resized.Width, resized.Height));
         Assert.Equal((200f, 200f), (resized.HorizontalResolution, resized.VerticalResolution));
         Assert.Equal(PixelFormat.Format32bppArgb, resized.PixelFormat);
+
+        // 10 inches wide is already past a 2 inch minimum, so the size stays.
+        using var wide = Image(1000, 100, 100);
+        using var unchanged = ImageTools.ResizeImage(wide, minWidthInInches: 2);
+        Assert.Equal((1000, 100), (unchanged.Width, unchanged.Height));
     }
 
     [Fact]
@@ -80,5 +85,7 @@ public class ImageToolsTests
         Assert.Equal((200, 200), (resized.Width, resized.Height));
         Assert.Equal(100f, resized.HorizontalResolution);
         Assert.Equal(PixelFormat.Format24bppRgb, resized.PixelFormat);
+        // The source is all transparent, which comes out white.
+        Assert.Equal(Color.White.ToArgb(), resized.GetPixel(100, 100).ToArgb());
     }
 }

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using evreLor;
 using Newtonsoft.Json.Linq;
 
@@ -26,6 +27,14 @@ sealed class MailListener : IDisposable
         using TcpClient client = listener.AcceptTcpClient();
         using var reader = new StreamReader(client.GetStream());
         return JObject.Parse(reader.ReadToEnd());
+    }
+
+    /// <summary>Takes the next connection and drops it, unread, once the message is arriving.</summary>
+    public void Drop()
+    {
+        using TcpClient client = listener.AcceptTcpClient();
+        client.Client.Poll(-1, SelectMode.SelectRead);
+        client.LingerState = new LingerOption(true, 0);
     }
 
     // The setting keeps naming this now closed local port, so a stray send is refused here.
@@ -78,6 +87,16 @@ public class EmailsTests
     }
 
     [Fact]
+    public void Send_FailsWhenTheMailServiceDropsTheConnection()
+    {
+        using var mailService = new MailListener();
+        Task dropped = Task.Run(mailService.Drop);
+        using var mail = new Emails { Subject = "Subject", TextBody = new string('x', 20_000_000) };
+        Assert.Throws<Exception>(() => mail.Send());
+        dropped.Wait();
+    }
+
+    [Fact]
     public void AddAddress_RefusesEmptyAndKeepsEachAddressOncePerType()
     {
         using var mailService = new MailListener();
@@ -120,7 +139,9 @@ public class ErrorReportingTests
     [Fact]
     public void ClsErrorReporting_LogsClearsOldLogsAndMailsTheException()
     {
-        // The cleanup runs once a day per process, at the first call, so this test makes all of them.
+        // The cleanup runs once a day per process, at the first call; the service's tests make calls too,
+        // so the test makes the cleanup due again.
+        typeof(ClsErrorReporting).GetField("dtNextLogClear", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTimeOffset.Now.AddSeconds(-5));
         string oldLog = Path.Combine(AppContext.BaseDirectory, "logOld_19990101.txt");
         File.WriteAllText(oldLog, "old");
         File.SetLastWriteTimeUtc(oldLog, DateTime.UtcNow.AddDays(-41));
@@ -132,10 +153,10 @@ public class ErrorReportingTests
         Assert.Contains(Directory.GetFiles(AppContext.BaseDirectory, "log*.txt"), f => File.ReadAllText(f).Contains(marker));
 
         using var mailService = new MailListener();
-        ClsErrorReporting.ErrorEncountered(new InvalidOperationException("Disk\nfull"), "Nightly copy");
+        ClsErrorReporting.ErrorEncountered(new InvalidOperationException("Disk\r\nfull\nagain"), "Nightly copy");
         string body = (string)mailService.Receive()["HtmlBody"];
         Assert.Contains("Nightly copy", body);
-        Assert.Contains("Disk<br />full", body);
+        Assert.Contains("Disk<br />full<br />again", body);
     }
 
     [Fact]

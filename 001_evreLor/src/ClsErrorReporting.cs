@@ -122,13 +122,13 @@ namespace evreLor
                         // row appears only when txtArea is not blank.
                         mailClass.HtmlBody = "<h2>An error has occurred in " + AppName + "</h2><br />\n" +
                                      "<table cellpadding='4' cellspacing='4'>" + (!string.IsNullOrWhiteSpace(txtArea) ? "<tr><td class='hi'>Area:</td><td>" + (txtArea) + "</td></tr>" : "") + "<tr><td class='hi'>Message</td><td>" +
-                                      Regex.Replace(ex0.Message, "(\n|\r|\n\r)", "<br />") +
+                                      Regex.Replace(ex0.Message, "(\r\n|\n\r|\r|\n)", "<br />") +
                                      "</td></tr><tr><td class='hi'>Source</td><td>" +
-                                      Regex.Replace(ex0.Source ?? string.Empty, "(\n|\r|\r\n|\n\r)", "<br />") +
+                                      Regex.Replace(ex0.Source ?? string.Empty, "(\r\n|\n\r|\r|\n)", "<br />") +
                                      "</td></tr><tr><td class='hi'>Target Site</td><td>" +
-                                      Regex.Replace(ex0.TargetSite?.ToString() ?? string.Empty, "(\n|\r|\r\n|\n\r)", "<br />") +
+                                      Regex.Replace(ex0.TargetSite?.ToString() ?? string.Empty, "(\r\n|\n\r|\r|\n)", "<br />") +
                                      "</td></tr><tr><td class='hi'>Stack Trace</td><td>" +
-                                      Regex.Replace(ex0.StackTrace?.ToString() ?? string.Empty, "(\n|\r|\r\n|\n\r)", "<br />") +
+                                      Regex.Replace(ex0.StackTrace?.ToString() ?? string.Empty, "(\r\n|\n\r|\r|\n)", "<br />") +
                                      "</td></tr></table>";
                         mailClass.Send();
                     }

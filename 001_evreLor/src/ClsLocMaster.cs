@@ -192,8 +192,8 @@ namespace evreLor
                             for (byte i = 0; i < 2; i++)
                             {
                                 bool DoAdd = false;
-                                if (i == 0 && !dctLocationDataUID.ContainsKey(rdr["DataUID"]?.ToString() ?? string.Empty)) DoAdd = true;
-                                if (i == 1 && !dctLocationLocID.ContainsKey(Convert.ToInt32(rdr["LocationID"] ?? 0))) DoAdd = true;
+                                if (i == 0 && !dctLocationDataUID.ContainsKey(rdr["DataUID"]?.ToString()?.Trim() ?? string.Empty)) DoAdd = true;
+                                if (i == 1 && !dctLocationLocID.ContainsKey(rdr["LocationID"] is DBNull ? 0 : Convert.ToInt32(rdr["LocationID"]))) DoAdd = true;
 
                                 if (DoAdd)
                                 {
@@ -204,14 +204,14 @@ namespace evreLor
                                     {
                                         DataUID = rdr["DataUID"]?.ToString()?.Trim() ?? string.Empty,
                                         LocPhone = rdr["LocPhone"]?.ToString()?.Trim() ?? string.Empty,
-                                        LocationID = Convert.ToInt32(rdr["LocationID"] ?? 0),
-                                        RootID = Convert.ToInt32(rdr["RootID"] ?? 0),
+                                        LocationID = rdr["LocationID"] is DBNull ? 0 : Convert.ToInt32(rdr["LocationID"]),
+                                        RootID = rdr["RootID"] is DBNull ? 0 : Convert.ToInt32(rdr["RootID"]),
                                         FriendlyName = rdr["kmFriendlyName"]?.ToString()?.Trim() ?? string.Empty,
                                         CustomerReference = rdr["CustomerReference"]?.ToString()?.Trim() ?? string.Empty,
-                                        CustomerAndRootID = string.Format("{0} {1}", rdr["RootID"] ?? 0, rdr["kmFriendlyName"] ?? string.Empty),
+                                        CustomerAndRootID = string.Format("{0} {1}", rdr["RootID"] is DBNull ? 0 : rdr["RootID"], rdr["kmFriendlyName"] ?? string.Empty),
                                         Customer= rdr["Customer"]?.ToString()?.TrimEnd() ?? string.Empty,
                                         Division = rdr["Division"]?.ToString()?.TrimEnd() ?? string.Empty,
-                                        LocationType = Convert.ToInt32(rdr["LocationType"] ?? 5000)
+                                        LocationType = rdr["LocationType"] is DBNull ? 5000 : Convert.ToInt32(rdr["LocationType"])
                                     };
 
                                     // The area code is the first three characters of the trimmed

@@ -158,9 +158,9 @@ public class Emails : IDisposable
             _clientSocket.GetStream().Flush();
             buff = null;
             }
-        catch
+        catch (Exception exc)
             {
-            //  Do nothing
+            throw new Exception("Cannot send to MailServerSocket!", exc);
             }
         }
 

@@ -85,9 +85,14 @@ public class ErrorReporting : IDisposable
 
     public void ErrorEncountered(string theArea, string ErrorMessage, bool LogTheError = true)
         {
-        // Reset the daily e-mail counter
-        if (DateTime.UtcNow.Subtract(this.emlResetDate).TotalHours >= 24) { this.emlResetDate = DateTime.UtcNow; this.errCntToday = 0U; }
-        if (this.errCntToday++ < 15U)
+        bool blnSendEmail;
+        lock (syncObject1)
+            {
+            // Reset the daily e-mail counter
+            if (DateTime.UtcNow.Subtract(this.emlResetDate).TotalHours >= 24) { this.emlResetDate = DateTime.UtcNow; this.errCntToday = 0U; }
+            blnSendEmail = this.errCntToday++ < 15U;
+            }
+        if (blnSendEmail)
             {
             try
                 {
@@ -140,9 +145,14 @@ public class ErrorReporting : IDisposable
 
     public void ErrorEncountered(string theArea, Exception exc, bool LogTheError = true)
         {
-        // Reset the daily e-mail counter
-        if (DateTime.UtcNow.Subtract(this.emlResetDate).TotalHours >= 24) { this.emlResetDate = DateTime.UtcNow; this.errCntToday = 0U; }
-        if (this.errCntToday++ < 15U)
+        bool blnSendEmail;
+        lock (syncObject1)
+            {
+            // Reset the daily e-mail counter
+            if (DateTime.UtcNow.Subtract(this.emlResetDate).TotalHours >= 24) { this.emlResetDate = DateTime.UtcNow; this.errCntToday = 0U; }
+            blnSendEmail = this.errCntToday++ < 15U;
+            }
+        if (blnSendEmail)
             {
             try
                 {

@@ -149,7 +149,7 @@ public class FileRoutines
         string res;
         using (FileStream fs = File.OpenRead(Filename))
         {
-            var md5 = System.Security.Cryptography.MD5.Create();
+            using var md5 = System.Security.Cryptography.MD5.Create();
             fs.Position = 0;
             res = PrintByteArray(md5.ComputeHash(fs));
         }

@@ -35,7 +35,7 @@ public class ImageTools
         var dblHeightInInches = Convert.ToDecimal(image.Height / image.VerticalResolution);
 
 
-        if (minWidthInInches > 0)
+        if (minWidthInInches > 0 && dblWidthInInches < (decimal)minWidthInInches)
         {
             // The limits are applied in order and each can override the previous one, so the max
             // limits win over the min limits.
@@ -97,9 +97,9 @@ public class ImageTools
                 graphics.Clear(Color.White);//clear it out specifically in the case Alpha is not calculated correctly
             }
 
-            // SourceCopy writes the source pixels over the white fill directly instead of blending
-            // onto it.
-            graphics.CompositingMode = CompositingMode.SourceCopy;
+            // SourceCopy writes the source pixels as they are; on the white fill they are blended
+            // instead, so transparent areas stay white.
+            graphics.CompositingMode = RemoveTransparency ? CompositingMode.SourceOver : CompositingMode.SourceCopy;
             graphics.CompositingQuality = CompositingQuality.HighQuality;
             graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
             graphics.SmoothingMode = SmoothingMode.HighQuality;

@@ -98,7 +98,7 @@ namespace ixroVik
             ScriptingOptions so = new ScriptingOptions
             {
                 Default = true,
-                ScriptDrops = true,
+                ScriptDrops = false,
                 ScriptForCreateDrop = true,
                 DriAllConstraints = true
                 ,
@@ -169,8 +169,8 @@ namespace ixroVik
 
                 foreach (DependencyCollectionNode dn in depenencies)
                 {
-                    // With ScriptDrops and ScriptForCreateDrop set, each object yields an
-                    // existence-checked drop followed by its create.
+                    // ScriptDrops would script only drops; with it off and IncludeIfNotExists set,
+                    // each object yields an existence-checked create.
                     foreach (string stmt in tScripter.EnumScript(new Microsoft.SqlServer.Management.Sdk.Sfc.Urn[] { dn.Urn }))
                     {
                         Console.WriteLine(stmt);

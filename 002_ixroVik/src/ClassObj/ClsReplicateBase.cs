@@ -122,7 +122,8 @@ namespace ixroVik.ClassObj
                                     var sbInsert = new StringBuilder();
                                     tb = db.Tables[drw["TableName"].ToString(), drw["SchemaName"].ToString()];
                                     // The target table is dropped and recreated on every run, so
-                                    // any existing rows and changes made on the target are lost.
+                                    // any existing rows and changes made on the target are lost;
+                                    // only its permissions are granted again.
                                     // The "GO" separators only split batches because
                                     // BatchSeparator is set to "GO" before execution.
                                     sbInsert.AppendFormat("DROP TABLE IF EXISTS [{0}].[{1}]\nGO\n\n", EscapeIdentifier(drw["SchemaName"].ToString()), EscapeIdentifier(drw["TableName"].ToString()));
@@ -141,7 +142,8 @@ namespace ixroVik.ClassObj
                                             var sqlserverTo = new Microsoft.SqlServer.Management.Smo.Server(new Microsoft.SqlServer.Management.Common.ServerConnection(cnnToSQL));
                                             Database db2 = sqlserverTo.Databases[rowJob.ToDatabase.ToString()];
                                             // The permissions of the existing target table are
-                                            // scripted here, before the drop removes them.
+                                            // scripted here, before the drop removes them, and
+                                            // granted again once the table is recreated.
                                             if (db2.Tables.Contains(drw["TableName"].ToString(), drw["SchemaName"].ToString()))
                                             {
                                                 var tb2 = db2.Tables[drw["TableName"].ToString(), drw["SchemaName"].ToString()];
@@ -151,6 +153,7 @@ namespace ixroVik.ClassObj
                                             sqlserverTo.ConnectionContext.BatchSeparator = "GO";
                                             sqlserverTo.ConnectionContext.BeginTransaction();
                                             sqlserverTo.ConnectionContext.ExecuteNonQuery(sbInsert.ToString());
+                                            if (!string.IsNullOrWhiteSpace(ss)) sqlserverTo.ConnectionContext.ExecuteNonQuery(ss);
                                             sqlserverTo.ConnectionContext.CommitTransaction();
                                         }
                                         catch (Exception ex)
@@ -207,8 +210,9 @@ namespace ixroVik.ClassObj
                                                         {
                                                             evreLor.ClsErrorReporting.ErrorEncountered(ex, "Inside905");
                                                             // After a rollback, Replicated, RowsCopied and
-                                                            // Elapsed stay null for this table.
-                                                            tran.Rollback();
+                                                            // Elapsed stay null for this table. A transaction
+                                                            // that is already committed or ended is left as it is.
+                                                            if (tran.Connection != null) tran.Rollback();
                                                         }
                                                     }
                                                 }
@@ -297,8 +301,9 @@ namespace ixroVik.ClassObj
                             case "hour": case "hours": nextRun = nextRun.AddHours(intVal); break;
                             case "minute": case "minutes": nextRun = nextRun.AddMinutes(intVal); break;
                             case "week": case "weeks": nextRun = nextRun.AddDays(intVal * 7); break;
-                            // Months accept only whole counts, so "month 2.7" adds 2 months.
-                            case "month": case "months": nextRun = nextRun.AddMonths(Convert.ToInt32(Math.Truncate(intVal))); break;
+                            // Months accept only whole counts, so "month 2.7" adds 2 months and
+                            // "month 0.5" adds 1.
+                            case "month": case "months": nextRun = nextRun.AddMonths(Convert.ToInt32(Math.Max(1, Math.Truncate(intVal)))); break;
                             default: nextRun = DateTimeOffset.Now.AddMinutes(30); break;
                         }
                     }
