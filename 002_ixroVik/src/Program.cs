@@ -75,9 +75,7 @@ namespace ixroVik
             try
             {
                 var fileInfo = FileVersionInfo.GetVersionInfo(Filename);
-                string myV = "";
-                myV = string.Format("{0}.{1}.{2}.{3}", fileInfo.ProductMajorPart, fileInfo.ProductMinorPart, fileInfo.ProductBuildPart, fileInfo.ProductPrivatePart);
-                myResult = new Version(myV);
+                myResult = new Version(string.Format("{0}.{1}.{2}.{3}", fileInfo.ProductMajorPart, fileInfo.ProductMinorPart, fileInfo.ProductBuildPart, fileInfo.ProductPrivatePart));
             }
             catch
             {
@@ -144,9 +142,6 @@ namespace ixroVik
 
             using (SqlConnection sqlConn = new SqlConnection(string.Format("Server={0};Database={1};Integrated Security=SSPI;TrustServerCertificate=True;", "dbserver.example", "SampleDb")))
             {
-                StringCollection script = new StringCollection();
-                StringBuilder str = new StringBuilder();
-
                 sqlConn.Open();
                 Server myServer = new Server(new ServerConnection(sqlConn));
                 Database myDB = myServer.Databases["SampleDb"];
@@ -165,9 +160,9 @@ namespace ixroVik
                 DependencyTree tree = dw.DiscoverDependencies(new Microsoft.SqlServer.Management.Sdk.Sfc.Urn[] { TestTable.Urn }, true);
                 // The walk returns the objects in dependency order, so each script follows the
                 // scripts of everything it needs.
-                var depenencies = dw.WalkDependencies(tree);
+                var dependencies = dw.WalkDependencies(tree);
 
-                foreach (DependencyCollectionNode dn in depenencies)
+                foreach (DependencyCollectionNode dn in dependencies)
                 {
                     // ScriptDrops would script only drops; with it off and IncludeIfNotExists set,
                     // each object yields an existence-checked create.
@@ -178,8 +173,6 @@ namespace ixroVik
                 }
 
                 Console.ReadLine();
-
-                bool stop = false;
             }
         }
 

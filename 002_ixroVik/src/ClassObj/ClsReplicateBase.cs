@@ -48,13 +48,13 @@ namespace ixroVik.ClassObj
                     foreach (dynamic rowJob in jobs)
                     {
                         DataTable dtWork = InitWorkTable();
-                        string cnTemp = string.Format("Server={0};Database={1};Integrated Security=SSPI;TrustServerCertificate=True;", rowJob.FromServer.ToString(), rowJob.FromDatabase.ToString());
+                        string cnSource = string.Format("Server={0};Database={1};Integrated Security=SSPI;TrustServerCertificate=True;", rowJob.FromServer.ToString(), rowJob.FromDatabase.ToString());
 
                         // Only user tables in the source database are listed. The extra name
                         // columns feed the regex match and the work table.
                         string sqlSchemaName = "Select *, Schema_Name(Schema_ID) + '.' + [name] [TableAndSchemaName], @@SERVERNAME [ServerName], DB_Name() [DatabaseName], Schema_Name(Schema_ID) [SchemaName], [name] [TableName] From sys.Tables Where [type_desc]='USER_TABLE'";
 
-                        using (SqlConnection cnnSchemaNames = new SqlConnection(cnTemp))
+                        using (SqlConnection cnnSchemaNames = new SqlConnection(cnSource))
                         {
                             var tableNames = cnnSchemaNames.Query(sqlSchemaName).ToList();
                             foreach (dynamic rowTable in tableNames)
@@ -80,7 +80,7 @@ namespace ixroVik.ClassObj
                         {
                             // The first option set scripts the bare CREATE TABLE, without identity
                             // properties, constraints or partitioning.
-                            var ootSchemaScripting = new ScriptingOptions()
+                            var tableScriptingOptions = new ScriptingOptions()
                             {
                                 Default = true,
                                 NoIdentities = true,
@@ -94,7 +94,7 @@ namespace ixroVik.ClassObj
                             };
                             // The second option set adds only the primary key and indexes. It runs
                             // after the CREATE so they are built on the new table.
-                            var ootSchemaScripting2 = new ScriptingOptions()
+                            var indexScriptingOptions = new ScriptingOptions()
                             {
                                 Default = false,
                                 DriPrimaryKey = true,
@@ -105,12 +105,12 @@ namespace ixroVik.ClassObj
                                 NoTablePartitioningSchemes = true,
                                 ScriptForCreateDrop = true
                             };
-                            var ootSchemaScripting3 = new ScriptingOptions()
+                            var permissionScriptingOptions = new ScriptingOptions()
                             {
                                 Default = false,
                                 Permissions = true
                             };
-                            using (SqlConnection cnnTables = new SqlConnection(cnTemp))
+                            using (SqlConnection cnnTables = new SqlConnection(cnSource))
                             {
                                 cnnTables.Open();
                                 var sqlserver = new Microsoft.SqlServer.Management.Smo.Server(new Microsoft.SqlServer.Management.Common.ServerConnection(cnnTables));
@@ -119,23 +119,23 @@ namespace ixroVik.ClassObj
                                 {
                                     Table tb;
                                     var sc = new StringCollection();
-                                    var sbInsert = new StringBuilder();
+                                    var sbRecreate = new StringBuilder();
                                     tb = db.Tables[drw["TableName"].ToString(), drw["SchemaName"].ToString()];
                                     // The target table is dropped and recreated on every run, so
                                     // any existing rows and changes made on the target are lost;
                                     // only its permissions are granted again.
                                     // The "GO" separators only split batches because
                                     // BatchSeparator is set to "GO" before execution.
-                                    sbInsert.AppendFormat("DROP TABLE IF EXISTS [{0}].[{1}]\nGO\n\n", EscapeIdentifier(drw["SchemaName"].ToString()), EscapeIdentifier(drw["TableName"].ToString()));
-                                    sbInsert.Append(string.Join("\n", tb.Script(ootSchemaScripting).Cast<string>().ToArray()));
-                                    sbInsert.AppendLine("\nGO\n");
-                                    sbInsert.Append(string.Join("\n", tb.Script(ootSchemaScripting2).Cast<string>().ToArray()));
-                                    sbInsert.AppendLine("\nGO\n");
-                                    drw["Sql"] = sbInsert.ToString();
+                                    sbRecreate.AppendFormat("DROP TABLE IF EXISTS [{0}].[{1}]\nGO\n\n", EscapeIdentifier(drw["SchemaName"].ToString()), EscapeIdentifier(drw["TableName"].ToString()));
+                                    sbRecreate.Append(string.Join("\n", tb.Script(tableScriptingOptions).Cast<string>().ToArray()));
+                                    sbRecreate.AppendLine("\nGO\n");
+                                    sbRecreate.Append(string.Join("\n", tb.Script(indexScriptingOptions).Cast<string>().ToArray()));
+                                    sbRecreate.AppendLine("\nGO\n");
+                                    drw["Sql"] = sbRecreate.ToString();
 
                                     using (SqlConnection cnnToSQL = new SqlConnection(string.Format("Server={0};Database={1};Integrated Security=SSPI;TrustServerCertificate=True;", rowJob.ToServer.ToString(), rowJob.ToDatabase.ToString())))
                                     {
-                                        string ss = string.Empty;
+                                        string permissionScript = string.Empty;
                                         try
                                         {
                                             cnnToSQL.Open();
@@ -147,19 +147,19 @@ namespace ixroVik.ClassObj
                                             if (db2.Tables.Contains(drw["TableName"].ToString(), drw["SchemaName"].ToString()))
                                             {
                                                 var tb2 = db2.Tables[drw["TableName"].ToString(), drw["SchemaName"].ToString()];
-                                                ss = string.Join("\n", tb2.Script(ootSchemaScripting3).Cast<string>().ToArray());
+                                                permissionScript = string.Join("\n", tb2.Script(permissionScriptingOptions).Cast<string>().ToArray());
                                             }
 
                                             sqlserverTo.ConnectionContext.BatchSeparator = "GO";
                                             sqlserverTo.ConnectionContext.BeginTransaction();
-                                            sqlserverTo.ConnectionContext.ExecuteNonQuery(sbInsert.ToString());
-                                            if (!string.IsNullOrWhiteSpace(ss)) sqlserverTo.ConnectionContext.ExecuteNonQuery(ss);
+                                            sqlserverTo.ConnectionContext.ExecuteNonQuery(sbRecreate.ToString());
+                                            if (!string.IsNullOrWhiteSpace(permissionScript)) sqlserverTo.ConnectionContext.ExecuteNonQuery(permissionScript);
                                             sqlserverTo.ConnectionContext.CommitTransaction();
                                         }
                                         catch (Exception ex)
                                         {
-                                            evreLor.ClsErrorReporting.ErrorEncountered(ex, "Inside901" + " - " + string.Format("{0}.{1}.{2}.{3}\n\n{4}", rowJob.ToServer.ToString(), rowJob.ToDatabase.ToString(), drw["SchemaName"].ToString(), drw["TableName"].ToString(), Regex.Replace(sbInsert.ToString(), @"(\r\n|\n\r|\r|\n)", "<br />")));
-                                            ss = string.Empty;
+                                            evreLor.ClsErrorReporting.ErrorEncountered(ex, "Inside901" + " - " + string.Format("{0}.{1}.{2}.{3}\n\n{4}", rowJob.ToServer.ToString(), rowJob.ToDatabase.ToString(), drw["SchemaName"].ToString(), drw["TableName"].ToString(), Regex.Replace(sbRecreate.ToString(), @"(\r\n|\n\r|\r|\n)", "<br />")));
+                                            permissionScript = string.Empty;
                                         }
 
                                         // The copy is attempted even when the recreate step failed
@@ -267,7 +267,7 @@ namespace ixroVik.ClassObj
         /// This computes the job's next run from its Frequency text, such as "hour 2" or "day 1.5".
         /// When no unit or no positive number is found, the row is left unchanged.
         /// </summary>
-        private void AdvanceToNextTime(dynamic itm)
+        private void AdvanceToNextTime(dynamic rowJob)
         {
             try
             {
@@ -277,9 +277,9 @@ namespace ixroVik.ClassObj
                 string interval = string.Empty;
                 string intervalRegex = "([0-9.]{1,})+";
                 double intVal = 0;
-                if (Regex.IsMatch(itm.Frequency, frequencyRegex)) { interval = Regex.Match(itm.Frequency, frequencyRegex).Value.ToString().ToLower(); }
+                if (Regex.IsMatch(rowJob.Frequency, frequencyRegex)) { interval = Regex.Match(rowJob.Frequency, frequencyRegex).Value.ToLower(); }
                 // The first parseable numeric run wins. For example, "minutes 15" gives 15.
-                foreach (Capture match in Regex.Match(itm.Frequency, intervalRegex).Groups[1].Captures)
+                foreach (Capture match in Regex.Match(rowJob.Frequency, intervalRegex).Groups[1].Captures)
                 {
                     if (double.TryParse(match.Value, out intVal))
                     {
@@ -289,7 +289,7 @@ namespace ixroVik.ClassObj
 
                 if ( ! string.IsNullOrWhiteSpace(interval) & intVal > 0)
                 {
-                    DateTimeOffset nextRun = (DateTimeOffset)itm.dtNextExecution;
+                    DateTimeOffset nextRun = (DateTimeOffset)rowJob.dtNextExecution;
                     // Stepping forward from the stored time keeps the schedule's phase. With an
                     // hourly job due at 08:00, a run at 10:30 sets the next run to 11:00 and skips
                     // the missed slots.
@@ -308,9 +308,9 @@ namespace ixroVik.ClassObj
                         }
                     }
 
-                    using(SqlConnection cnnSchemaNames = new SqlConnection("Server=replication-db.example;Database=sysReplication;Integrated Security=SSPI; MultipleActiveResultSets=True;TrustServerCertificate=True;"))
+                    using(SqlConnection cnnReplication = new SqlConnection("Server=replication-db.example;Database=sysReplication;Integrated Security=SSPI; MultipleActiveResultSets=True;TrustServerCertificate=True;"))
                     {
-                        cnnSchemaNames.Execute("Update [dbo].[tbMain1] Set [dtNextExecution]=@dtNextExecution, [dtLastExecution]=SysDateTimeOffset() Where [repMasterID]=@repMasterID", new {repMasterID = Convert.ToInt64(itm.repMasterID), dtNextExecution = nextRun});
+                        cnnReplication.Execute("Update [dbo].[tbMain1] Set [dtNextExecution]=@dtNextExecution, [dtLastExecution]=SysDateTimeOffset() Where [repMasterID]=@repMasterID", new {repMasterID = Convert.ToInt64(rowJob.repMasterID), dtNextExecution = nextRun});
                     }
                 }
             }
