@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
-using evreLor;
 
 namespace evreLor
 {
@@ -50,7 +49,7 @@ namespace evreLor
         {
             // Serializes appends so entries from several threads don't interleave or collide on
             // the file handle.
-            lock (__lockObj3)
+            lock (writeLock)
             {
                 try
                 {
@@ -71,7 +70,7 @@ namespace evreLor
         /// </summary>
         public static void DeleteOldLogs()
         {
-            lock (__lockObj2)
+            lock (cleanupLock)
             {
                 // Cleanup runs at most once per 24 hours per process. The first call after startup
                 // always runs because dtNextLogClear starts in the past.
@@ -102,16 +101,16 @@ namespace evreLor
         /// <summary>
         /// Emails the errors to the developer
         /// </summary>
-        /// <param name="ex0"></param>
-        public static void ErrorEncountered(Exception ex0, string txtArea = "")
+        /// <param name="ex"></param>
+        public static void ErrorEncountered(Exception ex, string txtArea = "")
         {
-            lock (__lockObj1)
+            lock (mailLock)
             {
                 try
                 {
                     using (Emails mailClass = new Emails()
                     {
-                        Subject=myMachineName+"."+ClsErrorReporting.AppName+" - Message",
+                        Subject=MachineName+"."+ClsErrorReporting.AppName+" - Message",
                         SendMethod=enuSendMethod.OnsiteServer
                     })
                     {
@@ -122,13 +121,13 @@ namespace evreLor
                         // row appears only when txtArea is not blank.
                         mailClass.HtmlBody = "<h2>An error has occurred in " + AppName + "</h2><br />\n" +
                                      "<table cellpadding='4' cellspacing='4'>" + (!string.IsNullOrWhiteSpace(txtArea) ? "<tr><td class='hi'>Area:</td><td>" + (txtArea) + "</td></tr>" : "") + "<tr><td class='hi'>Message</td><td>" +
-                                      Regex.Replace(ex0.Message, "(\r\n|\n\r|\r|\n)", "<br />") +
+                                      Regex.Replace(ex.Message, "(\r\n|\n\r|\r|\n)", "<br />") +
                                      "</td></tr><tr><td class='hi'>Source</td><td>" +
-                                      Regex.Replace(ex0.Source ?? string.Empty, "(\r\n|\n\r|\r|\n)", "<br />") +
+                                      Regex.Replace(ex.Source ?? string.Empty, "(\r\n|\n\r|\r|\n)", "<br />") +
                                      "</td></tr><tr><td class='hi'>Target Site</td><td>" +
-                                      Regex.Replace(ex0.TargetSite?.ToString() ?? string.Empty, "(\r\n|\n\r|\r|\n)", "<br />") +
+                                      Regex.Replace(ex.TargetSite?.ToString() ?? string.Empty, "(\r\n|\n\r|\r|\n)", "<br />") +
                                      "</td></tr><tr><td class='hi'>Stack Trace</td><td>" +
-                                      Regex.Replace(ex0.StackTrace?.ToString() ?? string.Empty, "(\r\n|\n\r|\r|\n)", "<br />") +
+                                      Regex.Replace(ex.StackTrace ?? string.Empty, "(\r\n|\n\r|\r|\n)", "<br />") +
                                      "</td></tr></table>";
                         mailClass.Send();
                     }
@@ -140,14 +139,13 @@ namespace evreLor
         }
 
         private static DateTimeOffset dtNextLogClear = DateTimeOffset.Now.AddSeconds(-5);
-        private static string myMachineName = Environment.MachineName.Trim();
 
         #endregion
 
         #region "Begin Threading Area"
-        private static object __lockObj1 = new object();
-        private static object __lockObj2 = new object();
-        private static object __lockObj3 = new object();
+        private static object mailLock = new object();
+        private static object cleanupLock = new object();
+        private static object writeLock = new object();
         #endregion
     }
 }

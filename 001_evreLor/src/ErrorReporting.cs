@@ -43,11 +43,11 @@ public class ErrorReporting : IDisposable
 
     public string MachineName { get; set; } = Environment.MachineName.Trim();
 
-    private static object syncObject1 = new object();
+    private static object syncObject = new object();
 
     public void WriteError(string MsgToWrite)
         {
-        lock (syncObject1)
+        lock (syncObject)
             {
             try
                 {
@@ -66,7 +66,7 @@ public class ErrorReporting : IDisposable
 
     public void WriteLog(string MsgToWrite)
         {
-        lock (syncObject1)
+        lock (syncObject)
             {
             try
                 {
@@ -86,7 +86,7 @@ public class ErrorReporting : IDisposable
     public void ErrorEncountered(string theArea, string ErrorMessage, bool LogTheError = true)
         {
         bool blnSendEmail;
-        lock (syncObject1)
+        lock (syncObject)
             {
             // Reset the daily e-mail counter
             if (DateTime.UtcNow.Subtract(this.emlResetDate).TotalHours >= 24) { this.emlResetDate = DateTime.UtcNow; this.errCntToday = 0U; }
@@ -96,7 +96,7 @@ public class ErrorReporting : IDisposable
             {
             try
                 {
-                lock (syncObject1)
+                lock (syncObject)
                     {
                     using (Emails e = new Emails
                         {
@@ -146,7 +146,7 @@ public class ErrorReporting : IDisposable
     public void ErrorEncountered(string theArea, Exception exc, bool LogTheError = true)
         {
         bool blnSendEmail;
-        lock (syncObject1)
+        lock (syncObject)
             {
             // Reset the daily e-mail counter
             if (DateTime.UtcNow.Subtract(this.emlResetDate).TotalHours >= 24) { this.emlResetDate = DateTime.UtcNow; this.errCntToday = 0U; }
@@ -156,7 +156,7 @@ public class ErrorReporting : IDisposable
             {
             try
                 {
-                lock (syncObject1)
+                lock (syncObject)
                     {
                     using (Emails e = new Emails
                         {
@@ -170,9 +170,9 @@ public class ErrorReporting : IDisposable
                         strMsg.AppendLine("<table cellpadding='4' cellspacing='4'>");
                         if (!string.IsNullOrWhiteSpace(theArea)) strMsg.AppendFormat("<tr><td class='hi'>Area:</td><td>{0}</td></tr>", theArea);
                         strMsg.AppendFormat("<tr><td class='hi'>Message</td><td>{0}</td></tr>", Regex.Replace((exc.Message ?? string.Empty), @"\r\n|\r|\n", "<br />"));
-                        strMsg.AppendFormat("<tr><td class='hi'>Source</td><td>{0}</td></tr>", Regex.Replace((exc.Source?.ToString() ?? string.Empty), @"\r\n|\r|\n", "<br />"));
+                        strMsg.AppendFormat("<tr><td class='hi'>Source</td><td>{0}</td></tr>", Regex.Replace((exc.Source ?? string.Empty), @"\r\n|\r|\n", "<br />"));
                         strMsg.AppendFormat("<tr><td class='hi'>Target Site</td><td>{0}</td></tr>", Regex.Replace((exc.TargetSite?.ToString() ?? string.Empty), @"\r\n|\r|\n", "<br />"));
-                        strMsg.AppendFormat("<tr><td class='hi'>Stack Trace</td><td>{0}</td></tr>", Regex.Replace((exc.StackTrace?.ToString() ?? string.Empty), @"\r\n|\r|\n", "<br />"));
+                        strMsg.AppendFormat("<tr><td class='hi'>Stack Trace</td><td>{0}</td></tr>", Regex.Replace((exc.StackTrace ?? string.Empty), @"\r\n|\r|\n", "<br />"));
 
                         strMsg.AppendLine("</table>");
                         e.HtmlBody = strMsg.ToString();
