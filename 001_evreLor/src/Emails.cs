@@ -97,18 +97,18 @@ public class Emails : IDisposable
 
     public string EmbedImageFile(string FileToEmbed)
         {
-        Guid strRet = Guid.Empty; ;
+        Guid resourceId = Guid.Empty;
         if (!EmbeddedResources.ContainsKey(FileToEmbed))
             {
-            strRet = Guid.NewGuid();
-            EmbeddedResources.Add(FileToEmbed, strRet);
+            resourceId = Guid.NewGuid();
+            EmbeddedResources.Add(FileToEmbed, resourceId);
             }
         else
             {
-            strRet = EmbeddedResources[FileToEmbed];
+            resourceId = EmbeddedResources[FileToEmbed];
             }
 
-        return strRet.ToString("N");
+        return resourceId.ToString("N");
         }
 
     public string Subject { get; set; } = string.Empty;
@@ -122,7 +122,7 @@ public class Emails : IDisposable
         if (string.IsNullOrWhiteSpace(Subject)) throw new Exception("Missing Subject, this is required.");
         if (string.IsNullOrWhiteSpace(HtmlBody) && string.IsNullOrWhiteSpace(TextBody)) throw new Exception("Missing HtmlBody/TextBody content, one of these is required.");
 
-        string owStr = JsonConvert.SerializeObject(new MdlEmailsToService
+        string jsonMessage = JsonConvert.SerializeObject(new MdlEmailsToService
             {
             EmailAddresses = EmailAddresses,
             FilesToAttach = ListOfFilesToAttach,
@@ -137,26 +137,23 @@ public class Emails : IDisposable
             });
         //  MAILSERVERSOCKET ("host:port") points at another mail service
         string[] mailServer = (Environment.GetEnvironmentVariable("MAILSERVERSOCKET") ?? "192.168.187.230:30922").Split(':');
-        var tc = new TcpClient();
-        tc.ReceiveTimeout = 3000;
-        using (var socket = tc)
+        using (var socket = new TcpClient { ReceiveTimeout = 3000 })
             {
             if (!socket.ConnectAsync(mailServer[0], int.Parse(mailServer[1])).Wait(30000) || !socket.Connected)
                 {
                 throw new Exception($"Cannot Connect to MailServerSocket on {mailServer[0]}:{mailServer[1]}!");
                 }
-            SendToClient(socket, owStr);
+            SendToClient(socket, jsonMessage);
             }
         }
 
-    private void SendToClient(TcpClient _clientSocket, string WhatToSend)
+    private void SendToClient(TcpClient clientSocket, string WhatToSend)
         {
         try
             {
             byte[] buff = Encoding.UTF8.GetBytes(WhatToSend);
-            _clientSocket.GetStream().Write(buff, 0, buff.Length);
-            _clientSocket.GetStream().Flush();
-            buff = null;
+            clientSocket.GetStream().Write(buff, 0, buff.Length);
+            clientSocket.GetStream().Flush();
             }
         catch (Exception exc)
             {
