@@ -8,42 +8,42 @@ namespace evreLor;
 
 public static class Extensions
 {
-    public static string StripUnprintables(this string i)
-    { return string.IsNullOrWhiteSpace(i) ? string.Empty : (Regex.Replace(Regex.Replace(i, @"[^ -~]", " "), @"  +", " ")).Trim(); }    
+    public static string StripUnprintables(this string str)
+    { return string.IsNullOrWhiteSpace(str) ? string.Empty : (Regex.Replace(Regex.Replace(str, @"[^ -~]", " "), @"  +", " ")).Trim(); }    
 
-    public static object TrimAndNull(this string i)
-    { return (string.IsNullOrWhiteSpace(i)) ? DBNull.Value : (object)i.Trim(); }
+    public static object TrimAndNull(this string str)
+    { return (string.IsNullOrWhiteSpace(str)) ? DBNull.Value : (object)str.Trim(); }
 
     /// <summary>
     /// Remove leading and trailing double quotes
     /// </summary>
-    public static string RemoveSurroundingQuotes(this string i)
+    public static string RemoveSurroundingQuotes(this string str)
     {
         // The length check keeps a lone quote from counting as both the opening and the closing
         // one. Because "." does not match a newline, a quoted value that contains a line break is
         // returned unchanged.
-        if (i.Length >= 2 && Regex.IsMatch(i, "^\"(.*)\"$")) { i = i.Substring(1, i.Length - 2); }
-        return i;
+        if (str.Length >= 2 && Regex.IsMatch(str, "^\"(.*)\"$")) { str = str.Substring(1, str.Length - 2); }
+        return str;
     }
 
     /// <summary>
     /// Delimiters are copied through unchanged and end a word, but an apostrophe does not. For
     /// example, "JOHN O'NEIL LLC" becomes "John O'Neil LLC".
     /// </summary>
-    public static string ToProper(this string i)
+    public static string ToProper(this string str)
     {
         string delimChars = "\" -.,&/+()*_#";
         string thisWord = "";
         StringBuilder nString = new StringBuilder();
         int wCnt = 0;
-        for (int i1 = 0; i1 < i.Length; i1++)
+        for (int i = 0; i < str.Length; i++)
         {
-            if (delimChars.IndexOf(i.Substring(i1, 1)) >= 0)
+            if (delimChars.IndexOf(str.Substring(i, 1)) >= 0)
             {
                 ProcWord(ref thisWord, ref wCnt, ref nString);
-                nString.Append(i.Substring(i1, 1));
+                nString.Append(str.Substring(i, 1));
             }
-            else { thisWord += i.Substring(i1, 1); }
+            else { thisWord += str.Substring(i, 1); }
         }
         // This handles the text after the last delimiter, which no delimiter has yet flushed.
         if (!string.IsNullOrWhiteSpace(thisWord))
@@ -123,9 +123,9 @@ public static class Extensions
     /// Only values containing a comma are quoted, with inner quotes doubled, so a,"b" becomes
     /// "a,""b""".
     /// </summary>
-    public static string CSVFormat(this string i)
+    public static string CSVFormat(this string str)
     {
-        string _new = i.Trim();
+        string _new = str.Trim();
         string c = Convert.ToString('\"');
         if (_new.IndexOf(",") >= 0)
         { _new = c + _new.Replace(c, c + c) + c; }
@@ -135,11 +135,11 @@ public static class Extensions
     /// <summary>
     /// WordNumber is zero-based. An index past the last word returns an empty string.
     /// </summary>
-    public static string Word(this string i, byte WordNumber)
+    public static string Word(this string str, byte WordNumber)
     {
         Regex re = new Regex(@"\w+");
         string s = "";
-        try { s = re.Matches(i)[WordNumber].ToString(); }
+        try { s = re.Matches(str)[WordNumber].ToString(); }
         catch { s = ""; }
         return s;
     }
