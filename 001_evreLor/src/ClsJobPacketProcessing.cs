@@ -103,8 +103,8 @@ namespace evreLor
                                 using (System.IO.StreamReader tabRdr = new System.IO.StreamReader(ary[0]))
                                 {
                                     string[] tabHeader = (tabRdr.ReadLine() ?? string.Empty).Split('\t');
-                                    colFV = Convert.ToInt16(Array.IndexOf(tabHeader, "FrontVariableLayout"));
-                                    colBV = Convert.ToInt16(Array.IndexOf(tabHeader, "BackVariableLayout"));
+                                    colFV = Array.IndexOf(tabHeader, "FrontVariableLayout");
+                                    colBV = Array.IndexOf(tabHeader, "BackVariableLayout");
                                     // VDF is flagged when both columns exist and either value in
                                     // the first data row isn't "0". A missing data row throws on
                                     // indexing, and the folder lands in the error list.
