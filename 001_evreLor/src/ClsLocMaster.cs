@@ -200,7 +200,7 @@ namespace evreLor
                                     // CustomerAndRootID joins the untrimmed raw values, so RootID
                                     // 12 and name "Main St" give "12 Main St". Customer and
                                     // Division are trimmed only at the end.
-                                    var newMsrElement = new MdlLocationElement()
+                                    var newLocElement = new MdlLocationElement()
                                     {
                                         DataUID = rdr["DataUID"]?.ToString()?.Trim() ?? string.Empty,
                                         LocPhone = rdr["LocPhone"]?.ToString()?.Trim() ?? string.Empty,
@@ -217,14 +217,14 @@ namespace evreLor
                                     // The area code is the first three characters of the trimmed
                                     // phone, so "5551234567" gives "555". Shorter numbers give an
                                     // empty area code.
-                                    if (newMsrElement.LocPhone.Length>=3)
-                                        newMsrElement.LocAreaCode = newMsrElement.LocPhone.Substring(0,3);
+                                    if (newLocElement.LocPhone.Length>=3)
+                                        newLocElement.LocAreaCode = newLocElement.LocPhone.Substring(0,3);
                                     else
-                                        newMsrElement.LocAreaCode = "";
+                                        newLocElement.LocAreaCode = "";
                                         
 
-                                    if (i == 0) dctLocationDataUID.Add(newMsrElement.DataUID, newMsrElement);
-                                    else dctLocationLocID.Add(newMsrElement.LocationID, newMsrElement);
+                                    if (i == 0) dctLocationDataUID.Add(newLocElement.DataUID, newLocElement);
+                                    else dctLocationLocID.Add(newLocElement.LocationID, newLocElement);
                                 }
                             }
                         }
