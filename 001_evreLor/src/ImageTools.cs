@@ -31,36 +31,36 @@ public class ImageTools
         decimal percentProportion = 1;//default to 100% (unchanged)
 
         // Physical size is pixels divided by DPI; 600 px at 300 DPI is 2 inches.
-        var dblWidthInInches = Convert.ToDecimal(image.Width / image.HorizontalResolution);
-        var dblHeightInInches = Convert.ToDecimal(image.Height / image.VerticalResolution);
+        var widthInInches = Convert.ToDecimal(image.Width / image.HorizontalResolution);
+        var heightInInches = Convert.ToDecimal(image.Height / image.VerticalResolution);
 
 
-        if (minWidthInInches > 0 && dblWidthInInches < (decimal)minWidthInInches)
+        if (minWidthInInches > 0 && widthInInches < (decimal)minWidthInInches)
         {
             // The limits are applied in order and each can override the previous one, so the max
             // limits win over the min limits.
-            percentProportion = (decimal)minWidthInInches / dblWidthInInches;   //this will get the percent change of proportion
+            percentProportion = (decimal)minWidthInInches / widthInInches;   //this will get the percent change of proportion
         }
 
-        if (minHeightInInches > 0 && (dblHeightInInches * percentProportion) < (decimal)minHeightInInches)
+        if (minHeightInInches > 0 && (heightInInches * percentProportion) < (decimal)minHeightInInches)
         {
-            percentProportion = (decimal)minHeightInInches / dblHeightInInches;
+            percentProportion = (decimal)minHeightInInches / heightInInches;
         }
 
-        if (maxWidthInInches > 0 && (dblWidthInInches * percentProportion) > (decimal)maxWidthInInches)
+        if (maxWidthInInches > 0 && (widthInInches * percentProportion) > (decimal)maxWidthInInches)
         {
-            percentProportion = (decimal)maxWidthInInches / dblWidthInInches;
+            percentProportion = (decimal)maxWidthInInches / widthInInches;
         }
 
         // Example: a 2 by 4 inch image with maxHeight 3 gives 0.75, so the result is 1.5 by 3
         // inches.
-        if (maxHeightInInches > 0 && (dblHeightInInches * percentProportion) > (decimal)maxHeightInInches)
+        if (maxHeightInInches > 0 && (heightInInches * percentProportion) > (decimal)maxHeightInInches)
         {
-            percentProportion = (decimal)maxHeightInInches / dblHeightInInches;
+            percentProportion = (decimal)maxHeightInInches / heightInInches;
         }
 
-        var IntendedWidth = dblWidthInInches * percentProportion;
-        var IntendedHeight = dblHeightInInches * percentProportion;
+        var IntendedWidth = widthInInches * percentProportion;
+        var IntendedHeight = heightInInches * percentProportion;
 
         // With no target DPI the source's horizontal DPI is used for both axes.
         if (targetDPI == 0)
