@@ -1,5 +1,5 @@
 // Example: lists the status of the job packets in the folder given on the command line.
-// Usage: dotnet run --project 001_evreLor/example -- <in-process folder>
+// Usage: dotnet run --project evreLor/example -- <in-process folder>
 using evreLor;
 
 var jobPackets = new ClsJobPacketProcessing { InProcessFolder = args[0] };
