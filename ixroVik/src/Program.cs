@@ -5,11 +5,9 @@ using ixroVik.ClassObj;
 using log4net;
 using log4net.Config;
 using System;
-using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Text;
 using Topshelf;
 
 namespace ixroVik

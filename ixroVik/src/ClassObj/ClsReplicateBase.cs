@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Collections.Specialized;
 using Microsoft.Data.SqlClient;
 using System.Linq;
 using System.Text;
@@ -118,7 +117,6 @@ namespace ixroVik.ClassObj
                                 foreach (DataRow drw in dtWork.Rows)
                                 {
                                     Table tb;
-                                    var sc = new StringCollection();
                                     var sbRecreate = new StringBuilder();
                                     tb = db.Tables[drw["TableName"].ToString(), drw["SchemaName"].ToString()];
                                     // The target table is dropped and recreated on every run, so
